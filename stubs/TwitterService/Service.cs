@@ -39,7 +39,6 @@ namespace TwitterService
         /// </summary>
         private class Grant
         {
-            public string Secret;
             public string Pin;
             public Account User;
             public int Calls;
@@ -47,7 +46,6 @@ namespace TwitterService
         }
 
         private const string DEFAULT_ACCOUNT = "dnhub_user";
-        private static readonly DateTime Epoch = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
 
         private readonly HttpListener listener = new HttpListener();
         private readonly string prefix;
@@ -98,11 +96,11 @@ namespace TwitterService
             catch (HttpException e)
             {
                 context.Response.StatusCode = e.GetHttpCode();
-                body = JsonConvert.SerializeObject(new { error = e.Message, request = context.Request.Url.AbsolutePath });
+                body = JsonConvert.SerializeObject(new { error = e.Message });
             }
             Console.WriteLine("{0} {1} {2}", context.Request.HttpMethod, context.Request.Url.AbsolutePath, context.Response.StatusCode);
             byte[] bytes = Encoding.UTF8.GetBytes(body);
-            context.Response.ContentType = (body.StartsWith("{") || body.StartsWith("[") ? "application/json" : "text/html") + "; charset=utf-8";
+            context.Response.ContentType = body.StartsWith("<") ? "text/html; charset=utf-8" : "application/json";
             context.Response.OutputStream.Write(bytes, 0, bytes.Length);
             context.Response.Close();
         }
@@ -144,10 +142,9 @@ namespace TwitterService
             {
                 case "GET /oauth/request_token":
                     token = Guid.NewGuid().ToString("N");
-                    grant = new Grant { Secret = Guid.NewGuid().ToString("N"), Pin = random.Next(1000000, 10000000).ToString() };
-                    requestTokens[token] = grant;
+                    requestTokens[token] = new Grant { Pin = random.Next(1000000, 10000000).ToString() };
                     Console.WriteLine("authorization page: {0}oauth/authorize?oauth_token={1}", prefix, token);
-                    return "oauth_token=" + token + "&oauth_token_secret=" + grant.Secret + "&oauth_callback_confirmed=true";
+                    return "oauth_token=" + token + "&oauth_token_secret=" + Guid.NewGuid().ToString("N") + "&oauth_callback_confirmed=true";
 
                 case "GET /oauth/authorize":
                     if (!requestTokens.TryGetValue(query["oauth_token"] ?? "", out grant))
@@ -168,8 +165,8 @@ namespace TwitterService
                     }
                     requestTokens.Remove(token);
                     token = Guid.NewGuid().ToString("N");
-                    accessTokens[token] = new Grant { Secret = Guid.NewGuid().ToString("N"), User = grant.User };
-                    return "oauth_token=" + token + "&oauth_token_secret=" + accessTokens[token].Secret + "&user_id=" + grant.User.Id + "&screen_name=" + grant.User.Name;
+                    accessTokens[token] = new Grant { User = grant.User };
+                    return "oauth_token=" + token + "&oauth_token_secret=" + Guid.NewGuid().ToString("N") + "&user_id=" + grant.User.Id + "&screen_name=" + grant.User.Name;
 
                 case "GET /1/account/rate_limit_status.json":
                     grant = SignedIn();
@@ -177,7 +174,7 @@ namespace TwitterService
                     {
                         remaining_hits = hourlyLimit - grant.Calls,
                         hourly_limit = hourlyLimit,
-                        reset_time_in_seconds = (long)(grant.Reset - Epoch).TotalSeconds,
+                        reset_time_in_seconds = new DateTimeOffset(grant.Reset).ToUnixTimeSeconds(),
                         reset_time = grant.Reset.ToString("ddd MMM dd HH:mm:ss +0000 yyyy", CultureInfo.InvariantCulture),
                     });
 
@@ -281,7 +278,6 @@ namespace TwitterService
             {
                 created_at = status.Created.ToString("ddd MMM dd HH:mm:ss +0000 yyyy", CultureInfo.InvariantCulture),
                 id = status.Id,
-                id_str = status.Id.ToString(),
                 text = status.Text,
                 source = status.Source,
                 truncated = false,
