@@ -126,7 +126,7 @@ public class TwitterManagerTests
 
         Assert.Null(manager.DeleteStatus(id));
         Assert.Empty(Timeline(manager));
-        Assert.Contains("404", manager.DeleteStatus(id));
+        Assert.Contains("（404 Not Found）", manager.DeleteStatus(id));
     }
 
     [Fact]
@@ -147,7 +147,7 @@ public class TwitterManagerTests
     public void SearchFindsTheHashtagOnly()
     {
         TwitterManager manager = SignedIn("searcher");
-        string tagged = "about #dnhub", plain = "about nothing";
+        string tagged = "about #dnhub", plain = "dnhub without its tag";
         Assert.Null(manager.UpdateStatus(tagged));
         Assert.Null(manager.UpdateStatus(plain));
 
@@ -174,13 +174,13 @@ public class TwitterManagerTests
     public void RefusedCallsGiveTheirStatusMessage()
     {
         string doc = null;
-        Assert.Contains("401", new TwitterManager().GetStatuses(1, ref doc));
+        Assert.Contains("（401 Not Authorized）", new TwitterManager().GetStatuses(1, ref doc));
 
         Environment.SetEnvironmentVariable("TWITTER_SERVICE_URL", Start(2));
         TwitterManager manager = SignedIn("limited");
         Assert.Null(manager.RateLimit(ref doc));
         Assert.Null(manager.RateLimit(ref doc));
-        Assert.Contains("400", manager.RateLimit(ref doc));
+        Assert.Contains("（400 Bad Request）", manager.RateLimit(ref doc));
     }
 
     [Fact]
