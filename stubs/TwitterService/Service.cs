@@ -46,6 +46,7 @@ namespace TwitterService
         }
 
         private const string DEFAULT_ACCOUNT = "dnhub_user";
+        private const string DATE_FORMAT = "ddd MMM dd HH:mm:ss +0000 yyyy";
 
         private readonly HttpListener listener = new HttpListener();
         private readonly string prefix;
@@ -175,7 +176,7 @@ namespace TwitterService
                         remaining_hits = hourlyLimit - grant.Calls,
                         hourly_limit = hourlyLimit,
                         reset_time_in_seconds = new DateTimeOffset(grant.Reset).ToUnixTimeSeconds(),
-                        reset_time = grant.Reset.ToString("ddd MMM dd HH:mm:ss +0000 yyyy", CultureInfo.InvariantCulture),
+                        reset_time = grant.Reset.ToString(DATE_FORMAT, CultureInfo.InvariantCulture),
                     });
 
                 case "POST /1/statuses/update.json":
@@ -276,7 +277,7 @@ namespace TwitterService
         {
             return new
             {
-                created_at = status.Created.ToString("ddd MMM dd HH:mm:ss +0000 yyyy", CultureInfo.InvariantCulture),
+                created_at = status.Created.ToString(DATE_FORMAT, CultureInfo.InvariantCulture),
                 id = status.Id,
                 text = status.Text,
                 source = status.Source,
