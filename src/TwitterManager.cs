@@ -80,6 +80,7 @@ namespace InsidersStream.Core.Twitters
                 // Any failure in the exchange, including network errors, only reaches the console;
                 // the caller sees false.
                 System.Console.WriteLine(ex.Message);
+                (ex as WebException)?.Response?.Close();
                 return false;
             }
 
@@ -403,6 +404,9 @@ namespace InsidersStream.Core.Twitters
         private string GetHttpStatusErrorMessage(WebException ex, HttpStatusCode code)
         {
             string message;
+
+            // The error response holds its connection until it is closed.
+            ex.Response.Close();
 
             // Known status codes get a Japanese explanation; any other code falls back to the
             // exception's own message.

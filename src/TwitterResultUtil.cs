@@ -41,7 +41,7 @@ namespace InsidersStream.Core.Twitters
 				status.in_reply_to_status_id = 0;
 				status.in_reply_to_user_id = result.to_user_id;
 				status.favorited = false;
-				status.in_reply_to_screen_name = "";
+				status.in_reply_to_screen_name = result.to_user;
 				status.user = user;
 
 				statuses.Add(status);

@@ -24,7 +24,7 @@ public class TwitterResultUtilTests
         Assert.Equal("<a href=\"http://a/?x=1&amp;y=2\">app</a>", first.source);
         Assert.Equal("12", first.in_reply_to_user_id);
         Assert.Equal(0, first.in_reply_to_status_id);
-        Assert.Equal("", first.in_reply_to_screen_name);
+        Assert.Equal("bob", first.in_reply_to_screen_name);
         Assert.Equal(new[] { "11", "alice", "alice", "http://a/alice.png" }, new[] { first.user.id, first.user.name, first.user.screen_name, first.user.profile_image_url });
         Assert.Equal("bob", statuses[1].user.screen_name);
         Assert.Null(statuses[1].in_reply_to_user_id);
