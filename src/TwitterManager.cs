@@ -59,16 +59,11 @@ namespace InsidersStream.Core.Twitters
                 af.RequestToken = requestToken;
                 af.ShowDialog(owner);
 
-                TokenResponse res;
-
                 // A null PIN means the dialog was closed without a PIN. AccessToken is left
                 // unchanged and the sign-in reports failure.
                 if (af.OAuth_PIN != null)
                 {
-                    res = OAuthAuthorizationService.GetAccessToken(Consumer, "https://twitter.com/oauth/access_token", "http://twitter.com/", requestToken, af.OAuth_PIN, HttpMethodType.POST);
-                    // The cast goes through object because the response's Token is not statically
-                    // typed as AccessToken.
-                    AccessToken = (AccessToken)(object)res.Token;
+                    AccessToken = (AccessToken)OAuthAuthorizationService.GetAccessToken(Consumer, "https://twitter.com/oauth/access_token", "http://twitter.com/", requestToken, af.OAuth_PIN, HttpMethodType.POST).Token;
                 }
                 else
                 {
