@@ -253,7 +253,7 @@ namespace InsidersStream.Core.Twitters
                     .SetUrl("https://api.twitter.com/1/statuses/user_timeline.json")
                     .AddParameter(
                     new Parameter[] {
-						new Parameter(){ Key="count", Value = "100"},
+						new Parameter(){ Key="count", Value = RETURN_PER_PAGE.ToString()},
 						new Parameter(){ Key="page", Value = page.ToString()}
 						})
                         .CommitRequest()
@@ -307,7 +307,7 @@ namespace InsidersStream.Core.Twitters
                     .SetUrl("https://api.twitter.com/1/statuses/mentions.json")
                     .AddParameter(
                     new Parameter[] {
-						new Parameter(){ Key="count", Value = "100"},
+						new Parameter(){ Key="count", Value = RETURN_PER_PAGE.ToString()},
 						new Parameter(){ Key="page", Value = page.ToString()}
 						})
                         .CommitRequest()
